@@ -28,6 +28,8 @@ namespace ShatteredMindsTrainer
     public sealed class GameBackend : IBackend
     {
         const string ScriptName = "cg_scene_unlock.rpy";
+        const string Script = "# Written by the Shattered Minds CG + Scene helper. Delete this file (and its .rpyc) to lock the gallery again.\n" +
+            "init 999 python:\n    renpy.seen_image = lambda name: True\n    renpy.seen_label = lambda label: True\n";
         readonly Gallery gallery = new JavaScriptSerializer().Deserialize<Gallery>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gallery.json")));
 
         /// <summary>
@@ -65,7 +67,15 @@ namespace ShatteredMindsTrainer
             return state;
         }
 
-        public Inspection Switch(string path, bool enable) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Enabling writes the unlock script; disabling deletes it and the .rpyc compiled from it.
+        /// </summary>
+        public Inspection Switch(string path, bool enable) {
+            var script = Path.Combine(path, "game", ScriptName);
+            if (enable) File.WriteAllText(script, Script);
+            else { File.Delete(script); File.Delete(script + "c"); }
+            return Inspect(path);
+        }
 
         /// <summary>
         /// Ren'Py's persistent file is a zlib stream: a 2-byte header, then deflate data holding

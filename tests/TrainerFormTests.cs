@@ -117,4 +117,18 @@ public class TrainerFormTests : IDisposable
             }
             finally { process.Kill(); }
     }
+
+    [Fact]
+    public void SwitchTurnsTheUnlockOnAndOff() {
+        var script = Path.Combine(game, "game", "cg_scene_unlock.rpy");
+        var modes = Run(new[] { game }, form => form.EnableButton.PerformClick(), form => {
+            Assert.Equal("CG 4 / 4 · Scene 3 / 3", form.DetailStatus.Text);
+            Assert.Contains("renpy.seen_image = lambda name: True", File.ReadAllText(script));
+            AssertSwitchesOnly(form, false, true);
+            File.WriteAllText(script + "c", "compiled");
+            form.DisableButton.PerformClick();
+        }, form => Assert.Equal("CG 2 / 4 · Scene 1 / 3", form.DetailStatus.Text));
+        Assert.Equal(new[] { Mode.Off, Mode.On, Mode.Off }, modes);
+        Assert.False(File.Exists(script) || File.Exists(script + "c"));
+    }
 }
