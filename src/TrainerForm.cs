@@ -39,9 +39,9 @@ namespace ShatteredMindsTrainer
         bool working, closing, switching, closeAfterWork;
         public event Action<Inspection> Updated;
 
-        public TrainerForm(IBackend value, string initialPath)
+        public TrainerForm(IBackend backend, string initialPath)
         {
-            backend = value;
+            this.backend = backend;
             // The layout uses fixed pixel coordinates and is not rescaled for the display.
             AutoScaleMode = AutoScaleMode.None;
             Font = new Font("Microsoft YaHei UI", 9F);
@@ -67,12 +67,12 @@ namespace ShatteredMindsTrainer
             var pathPanel = Panel("DirectoryPanel", 34, 103, 708, 92, PanelColor);
             Controls.Add(pathPanel);
             pathPanel.Controls.Add(Label("游戏目录", 19, 12, 120, 22, 9F, false, Muted));
-            var pathBox = Panel("InputPanel", 19, 44, 566, 25, InputColor);
-            pathPanel.Controls.Add(pathBox);
+            var inputPanel = Panel("InputPanel", 19, 44, 566, 25, InputColor);
+            pathPanel.Controls.Add(inputPanel);
             // AutoSize is off so the 19 px height is kept. The 3 px offset inside InputPanel
             // leaves its border visible around the borderless box.
             PathBox = new TextBox { Name = "PathBox", Location = new Point(3, 3), Size = new Size(558,19), AutoSize=false, BorderStyle=BorderStyle.None, Font = new Font("Segoe UI", 9F), BackColor = InputColor, ForeColor = TextColor, Text = initialPath };
-            pathBox.Controls.Add(PathBox);
+            inputPanel.Controls.Add(PathBox);
             BrowseButton = Button("浏览目录", 599, 41, 89, 33, false);
             pathPanel.Controls.Add(BrowseButton);
             var statusPanel = Panel("StatusPanel", 34, 210, 708, 101, PanelColor);
