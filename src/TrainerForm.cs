@@ -199,7 +199,7 @@ namespace ShatteredMindsTrainer
         /// </summary>
         public async Task RefreshAsync() {
             if (working || closing) return;
-            working = true; var busy = new Inspection { Mode = Mode.Busy, Message = "正在检查游戏文件…", Detail = "" }; Apply(busy);
+            working = true; Apply(new Inspection { Mode = Mode.Busy, Message = "正在检查游戏文件…", Detail = "" });
             // The path is read here on the UI thread, because the background task must not touch
             // the TextBox.
             var path = PathBox.Text.Trim();
@@ -213,7 +213,7 @@ namespace ShatteredMindsTrainer
         /// </summary>
         public async Task SwitchAsync(bool enable) {
             if (working || closing) return;
-            working = true; switching = true; var busy = new Inspection { Mode = Mode.Busy, Message = enable ? "正在开启 CG + Scene…" : "正在关闭 CG + Scene…", Detail = "" }; Apply(busy);
+            working = true; switching = true; Apply(new Inspection { Mode = Mode.Busy, Message = enable ? "正在开启 CG + Scene…" : "正在关闭 CG + Scene…", Detail = "" });
             var path = PathBox.Text.Trim();
             try { var result = await Task.Run(delegate { return backend.Switch(path, enable); }); if (!closing) Apply(result); }
             catch (Exception ex) { if (!closing) Apply(new Inspection { Mode = Mode.Error, Message = "操作失败", Detail = ex.Message }); }
