@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Threading.Tasks;
-using System.Drawing.Imaging;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace ShatteredMindsTrainer
