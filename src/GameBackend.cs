@@ -97,7 +97,7 @@ namespace ShatteredMindsTrainer
         sealed class Constructor : IObjectConstructor
         {
             readonly Func<object[], object> build;
-            public Constructor(Func<object[], object> value) { build = value; }
+            public Constructor(Func<object[], object> build) { this.build = build; }
             public object construct(object[] args) { return build(args); }
         }
     }
